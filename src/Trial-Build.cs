@@ -263,8 +263,7 @@ internal sealed class PipotalkForm : Form
         {
         }
         var scale = dpi / 96.0;
-        var screen = Screen.FromHandle(Handle);
-        var bounds = screen.WorkingArea;
+        var bounds = Screen.FromHandle(Handle).WorkingArea;
         // Border and title sizes come from the current window, so the handle must already exist
         // and the border style must already be set.
         var chromeWidth = Math.Max(0, Width - ClientSize.Width);
