@@ -301,8 +301,7 @@ internal sealed class PipotalkForm : Form
         }
         // Before WebView2 finishes initialising, only contentZoom is stored. OnLoad applies it
         // afterwards.
-        if (view != null
-            && view.CoreWebView2 != null)
+        if (view != null && view.CoreWebView2 != null)
         {
             view.ZoomFactor = contentZoom;
         }
